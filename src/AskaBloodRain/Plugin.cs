@@ -6,7 +6,6 @@
  * values and the fixed chance constants.
  */
 using AskaBloodRain.Core;
-using AskaShared;
 using AskaShared.Game;
 using BepInEx;
 using BepInEx.Configuration;
@@ -67,7 +66,7 @@ public class Plugin : BasePlugin
                 new AcceptableValueRange<int>(0, int.MaxValue)));
         // Until the tool exists, the patched thunder handler finds no current tool and does
         // nothing.
-        Harmony.CreateAndPatchAll(typeof(ThunderHook));
+        new Harmony(PluginGuid).CreateClassProcessor(typeof(ThunderHook)).Patch();
         // An injected MonoBehaviour must be registered with IL2CPP before it can be added as a
         // component, so this precedes the tool registration.
         ClassInjector.RegisterTypeInIl2Cpp<BloodRainTool>();

@@ -91,7 +91,7 @@ internal sealed class StormDetector
             if (config == null)
                 continue;
             StormKind kind = KindOf(config);
-            if (kind == StormKind.None)
+            if (kind == StormKind.NotAStorm)
                 continue;
             // Only conditions of a known kind reach the tracker, each with its config pointer,
             // progress and weight.
@@ -119,9 +119,9 @@ internal sealed class StormDetector
         // thunder list makes it plain rain.
         if (rain != null)
             kind = rain.thunders != null && rain.thunders.Length > 0
-                ? StormKind.Lightning : StormKind.Rain;
+                ? StormKind.RainWithThunder : StormKind.RainWithoutThunder;
         else
-            kind = config.TryCast<SnowStormConfig>() != null ? StormKind.Snow : StormKind.None;
+            kind = config.TryCast<SnowStormConfig>() != null ? StormKind.SnowStorm : StormKind.NotAStorm;
         _kinds[config.Pointer] = kind;
         return kind;
     }

@@ -7,7 +7,6 @@
  * arrays are indexed by slot, and InAir counts the slots whose falling flag is set.
  */
 using AskaBloodRain.Core;
-using BepInEx.Core.Logging.Interpolation;
 using SSSGame;
 using UnityEngine;
 
