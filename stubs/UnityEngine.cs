@@ -282,13 +282,8 @@ namespace UnityEngine
 
         // Unity's messages are private methods found by name.
         internal static void Call(Component component, string message)
-        {
-            for (Type? t = component.GetType(); t != null; t = t.BaseType)
-            {
-                MethodInfo? method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, Type.EmptyTypes);
-                if (method != null) { method.Invoke(component, BindingFlags.DoNotWrapExceptions, null, null, null); return; }
-            }
-        }
+            => component.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)
+                ?.Invoke(component, BindingFlags.DoNotWrapExceptions, null, null, null);
     }
 }
 
