@@ -32,17 +32,11 @@ namespace UnityEngine
         public override bool Equals(object? other) => other is Object o && this == o;
         public override int GetHashCode() => _id;
 
-        public static T? FindObjectOfType<T>() where T : Object
-        {
-            foreach (GameObject go in GameObject.All)
-                if (go.activeInHierarchy)
-                    foreach (Component c in go.Components)
-                        if (c is T found) return found;
-            return null;
-        }
+        public static T? FindObjectOfType<T>() where T : Object => Live<T>().FirstOrDefault();
+        public static T[] FindObjectsOfType<T>() where T : Object => Live<T>().ToArray();
 
-        public static T[] FindObjectsOfType<T>() where T : Object
-            => GameObject.All.Where(go => go.activeInHierarchy).SelectMany(go => go.Components.OfType<T>()).ToArray();
+        private static IEnumerable<T> Live<T>()
+            => GameObject.All.Where(go => go.activeInHierarchy).SelectMany(go => go.Components.OfType<T>());
 
         // Copies the object's hierarchy; components are created anew, with their fields at defaults.
         public static GameObject Instantiate(GameObject original, Transform? parent)

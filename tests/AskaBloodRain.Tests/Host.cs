@@ -30,7 +30,11 @@ namespace AskaBloodRain.Tests
         }
 
         internal static string Log => Output.ToString();
-        internal static int Count(string text) => (Log.Length - Log.Replace(text, "").Length) / text.Length;
+        internal static int Count(string text)
+        {
+            string log = Log;
+            return (log.Length - log.Replace(text, "").Length) / text.Length;
+        }
 
         internal static void Run(float seconds)
         {
