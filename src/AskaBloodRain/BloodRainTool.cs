@@ -4,7 +4,6 @@
  * each frame. Each natural thunder strike arrives through OnStrike, which asks for a landing spot
  * and rolls the current storm before handing both to the rain.
  */
-using System;
 using UnityEngine;
 
 namespace AskaBloodRain;

@@ -6,7 +6,6 @@
  * terrain and water and builds the Pick. Every pick reads cells from the latest Gather, so
  * TryPickNear and PlayerInside are only meaningful after one.
  */
-using System;
 using SandSailorStudio.TerrainTools;
 using SSSGame;
 using Settlement = SSSGame.Settlement;

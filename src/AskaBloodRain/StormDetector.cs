@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using AskaBloodRain.Core;
-using BepInEx.Logging;
 using Il2CppInterop.Runtime;
 using SSSGame.Weather;
 
