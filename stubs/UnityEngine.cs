@@ -245,6 +245,9 @@ namespace UnityEngine
 
     public static class Physics
     {
+        // Every layer but Ignore Raycast, layer 2.
+        public const int DefaultRaycastLayers = ~(1 << 2);
+
         // The only collider is the stand-in terrain's ground where it is loaded.
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask,
             QueryTriggerInteraction queryTriggerInteraction)

@@ -77,7 +77,7 @@ namespace AskaBloodRain
         {
             // A world without a player settlement is an expected case and never warns; any other
             // failed gather warns once per storm.
-            if (!_dropper.Spot.Gather(out string reason) && reason != "no player settlement" && !_gatherWarned)
+            if (!_dropper.Spot.Gather(out string reason) && reason != DropSpot.NoSettlement && !_gatherWarned)
             {
                 _gatherWarned = true;
                 Plugin.Log.LogWarning($"Blood Rain found no settlement cells to rain in: {reason}.");
@@ -184,14 +184,14 @@ namespace AskaBloodRain
 
         private void Spawn(Vector3 player, float now)
         {
-            // Picks a spot within 60 of the player. A spot whose ground isn't loaded is skipped,
-            // so that due drop shows nothing.
-            if (!_dropper.Spot.TryPickNear(60f, player, out DropSpot.Pick pick)) return;
+            // Picks a spot near the player, spawning FallHeight above its ground. A spot whose
+            // ground isn't loaded is skipped, so that due drop shows nothing.
+            if (!_dropper.Spot.TryPickNear(BloodDropper.FallHeight, player, out DropSpot.Pick pick)) return;
             if (!pick.GroundLoaded) return;
 
             // Every layer but Ignore Raycast; triggers are skipped.
             bool onGround = Physics.Raycast(pick.Spawn, Vector3.down, out RaycastHit landing,
-                60f + RayMargin, -5, QueryTriggerInteraction.Ignore);
+                BloodDropper.FallHeight + RayMargin, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
 
             int slot = System.Array.IndexOf(_falling, false);  // caller guarantees one is free
             _falling[slot] = true; _spawns[slot] = pick.Spawn;
@@ -215,7 +215,7 @@ namespace AskaBloodRain
             GameObject? model = obj != null ? obj.geometry : null;
             if (model == null)
             {
-                Plugin.Log.LogError($"Blood Rain shows no visual Jotun Blood in this world: '{"Item_Magic_EyeOfOdin"}' has no ItemObject.geometry.");
+                Plugin.Log.LogError($"Blood Rain shows no visual Jotun Blood in this world: '{BloodDropper.ItemName}' has no ItemObject.geometry.");
                 return false;
             }
 
