@@ -19,7 +19,6 @@ namespace AskaBloodRain
     /// </summary>
     internal sealed class VisualRain
     {
-        internal const float DefaultFallSpeed = 12f;
         internal const float FallSpeed = 12f;
 
         // Added to the reach of the ray that finds the landing point.
@@ -162,14 +161,13 @@ namespace AskaBloodRain
 
         private void Fall(float now)
         {
-            float speed = FallSpeed;
             for (int i = 0; i < _falling.Length; i++)
             {
                 if (!_falling[i]) continue;
                 Vector3 p = _spawns[i];
                 // The position is recomputed from the spawn point and the elapsed time rather than
                 // stepped. At 12 per second, a drop is 6 below its spawn 0.5 s after spawning.
-                p.y -= speed * (now - _since[i]);
+                p.y -= FallSpeed * (now - _since[i]);
                 if (p.y > _landAt[i]) { _transforms[i].position = p; continue; }
                 // The drop is clamped to its landing height, then the slot is freed and the
                 // shatter plays at that point.
