@@ -41,10 +41,8 @@ public class Plugin : BasePlugin
     internal static bool VisualRainOn => true;
 
     // Chance of the first strike, and how much each miss after it adds.
-    private const float DefaultBaseChance = 0.25f;
-    private const float DefaultMissStep = 0.1f;
-    private static float BaseChance => DefaultBaseChance;
-    private static float MissStep => DefaultMissStep;
+    private const float BaseChance = 0.25f;
+    private const float MissStep = 0.1f;
     /// <summary>
     /// Reads the config now, so a value changed mid-storm applies from the next storm.
     /// </summary>
