@@ -79,13 +79,13 @@ internal sealed class StormDetector
     // them on each update rather than replaying the timeline.
     private void Scan()
     {
-        Il2CppSystem.Collections.Generic.List<WeatherSystem.ProgressingWeatherConditionState>? progress
+        Il2CppSystem.Collections.Generic.List<WeatherSystem.ProgressingWeatherConditionState>? states
             = _ws!._weatherConditionStates;
         _conditions.Clear();
-        int count = progress == null ? 0 : progress.Count;
+        int count = states == null ? 0 : states.Count;
         for (int i = 0; i < count; i++)
         {
-            WeatherSystem.ProgressingWeatherConditionState state = progress![i];
+            WeatherSystem.ProgressingWeatherConditionState state = states![i];
             ProgressingWeatherConditionConfig? config = state.config;
             if (config == null)
                 continue;
