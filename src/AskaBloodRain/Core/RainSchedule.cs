@@ -55,16 +55,16 @@ namespace AskaBloodRain.Core
                 // Counts the drops reached since the start. At 20 per second, 0.26 s in gives
                 // floor(5.2) = 5; with 3 already handled, 2 are new.
                 int reached = (int)System.Math.Floor((now - _steadyStart) * PerSecond);
-                int unrolled = System.Math.Max(0, reached - _steadyHandled);
+                int newlyDue = System.Math.Max(0, reached - _steadyHandled);
                 // All due drops are marked handled whether they are shown or not, so leaving and
                 // re-entering the settlement brings no backlog burst.
-                _steadyHandled += unrolled;
+                _steadyHandled += newlyDue;
                 if (playerInside)
                 {
                     // With a cap of 100 and 97 in the air, 5 due drops give 3 visuals and 2
                     // capped.
-                    visuals = System.Math.Min(unrolled, System.Math.Max(0, Cap - inAir));
-                    capped = unrolled - visuals;
+                    visuals = System.Math.Min(newlyDue, System.Math.Max(0, Cap - inAir));
+                    capped = newlyDue - visuals;
                 }
                 // Out of sight: the due drops are counted as handled, with no visual.
             }
