@@ -97,8 +97,8 @@ internal sealed class DropSpot
         Settlement settlement = Settlement!;
         // Appends the cells at each border distance from 0 to borderRadius minus 1 into the same
         // list; a radius of 0 gathers nothing and gives NoCell.
-        for (int y = 0; y < settlement.borderRadius; y++)
-            settlement.GetBorderCellsAtDistance(y, ref _cells, float.NegativeInfinity, true);
+        for (int distance = 0; distance < settlement.borderRadius; distance++)
+            settlement.GetBorderCellsAtDistance(distance, ref _cells, float.NegativeInfinity, true);
         int n = _cells.Count;
         // Grown to the largest count seen and never shrunk, so repeated gathers reuse the arrays.
         if (_minX.Length < n)
